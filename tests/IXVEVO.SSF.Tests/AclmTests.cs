@@ -1,5 +1,6 @@
 using IXVEVO.SSF.Common;
 using IXVEVO.SSF.Controllers.Aclm;
+using IXVEVO.SSF.Service;
 using Xunit;
 
 namespace IXVEVO.SSF.Tests
@@ -22,14 +23,6 @@ namespace IXVEVO.SSF.Tests
             controller.Run();
             for (int i = 0; i < 100 && cache.Get(controller.Key).Percent < 100; i++) Thread.Sleep(100);
             return cache.Get(controller.Key);
-        }
-
-        [Fact]
-        public void ScanEndsWithParsedIssues()
-        {
-            var issues = (ISSUERESULTISSUE[])Scan(1, Issues).Result;
-            Assert.Equal(new[] { "101", "102" }, issues.Select(i => i.ID));
-            Assert.Equal("Print spooler stopped", issues[1].TITLE);
         }
 
         [Fact]
@@ -74,10 +67,32 @@ namespace IXVEVO.SSF.Tests
         }
 
         [Fact]
-        public void MissingProductOidIsRefused()
+        public void ServiceAnswersScansOverHttp()
         {
-            var ex = Assert.Throws<ArgumentException>(() => new AclmController("Lc=en&Cc=us", new MemoryCache<ScanResult>(), null));
-            Assert.Contains(ErrorCodes.MissingParameter, ex.Message);
+            File.WriteAllText(Path.Combine(Dir, "9.xml"), Issues);
+            Task.Run(() => Program.Main(new[] { "http://127.0.0.1:8391/Aclm/" }));
+            var client = new HttpClient();
+            String Get(String query)
+            {
+                HttpResponseMessage response = client.GetAsync("http://127.0.0.1:8391/Aclm/?" + query).Result;
+                return (int)response.StatusCode + response.Content.ReadAsStringAsync().Result;
+            }
+            String body = null;
+            for (int i = 0; body == null; i++)
+            {
+                try { body = Get("Lc=en&Cc=us"); }
+                catch (AggregateException) when (i < 50) { Thread.Sleep(100); }
+            }
+            Assert.StartsWith("400", body);
+            Assert.Contains(ErrorCodes.MissingParameter, body);
+            for (int i = 0; i < 100 && !body.Contains("\"Percent\":100"); i++)
+            {
+                body = Get("ProductOid=9&Lc=en&Cc=us");
+                Thread.Sleep(100);
+            }
+            Assert.Contains("{\"ID\":\"102\",\"TITLE\":\"Print spooler stopped\"}", body);
+            Assert.Contains("\"Percent\":100", Get("ProductOid=9&Lc=en&Cc=us"));
+            Assert.Contains("\"Percent\":0", Get("ProductOid=9&Lc=en&Cc=us&Force=true"));
         }
     }
 }
