@@ -36,8 +36,15 @@ namespace IXVEVO.SSF.Service
                     result = new ScanResult { Error = ex.Message };
                 }
                 context.Response.ContentType = "application/json";
-                JsonSerializer.Serialize(context.Response.OutputStream, result);
-                context.Response.Close();
+                try
+                {
+                    JsonSerializer.Serialize(context.Response.OutputStream, result);
+                    context.Response.Close();
+                }
+                catch (HttpListenerException)
+                {
+                    context.Response.Abort();
+                }
             }
         }
     }

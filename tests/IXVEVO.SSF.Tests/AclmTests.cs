@@ -1,3 +1,4 @@
+using System.Net.Sockets;
 using IXVEVO.SSF.Common;
 using IXVEVO.SSF.Controllers.Aclm;
 using IXVEVO.SSF.Service;
@@ -83,6 +84,9 @@ namespace IXVEVO.SSF.Tests
                 try { body = Get("Lc=en&Cc=us"); }
                 catch (AggregateException) when (i < 50) { Thread.Sleep(100); }
             }
+            var tcp = new TcpClient("127.0.0.1", 8391) { LingerState = new(true, 0) };
+            tcp.GetStream().Write("GET /Aclm/ HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"u8);
+            tcp.Close();
             Assert.StartsWith("400", body);
             Assert.Contains(ErrorCodes.MissingParameter, body);
             for (int i = 0; i < 100 && !body.Contains("\"Percent\":100"); i++)
