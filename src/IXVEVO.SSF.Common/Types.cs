@@ -15,7 +15,7 @@ namespace IXVEVO.SSF.Common
 
     public static class ErrorCodes
     {
-        public const String AclmXmlExmpty = "AclmXmlExmpty";
+        public const String AclmXmlEmpty = "AclmXmlEmpty";
         public const String AclmParseError = "AclmParseError";
         public const String AclmUnknownError = "AclmUnknownError";
         public const String MissingParameter = "MissingParameter";

@@ -85,7 +85,7 @@ namespace IXVEVO.SSF.Controllers.Aclm
             {
                 if( String.IsNullOrEmpty(xml) )
                 {
-                    this.SetResults(100, DateTime.UtcNow, new Exception(ErrorCodes.AclmXmlExmpty));
+                    this.SetResults(100, DateTime.UtcNow, new Exception(ErrorCodes.AclmXmlEmpty));
                     return;
                 }
 

@@ -37,7 +37,7 @@ namespace IXVEVO.SSF.Tests
         [Theory]
         [InlineData(3, "<error code=\"5\"/>", ErrorCodes.AclmUnknownError)]
         [InlineData(4, "<ISSUERESULT", ErrorCodes.AclmParseError)]
-        [InlineData(5, null, ErrorCodes.AclmXmlExmpty)]
+        [InlineData(5, null, ErrorCodes.AclmXmlEmpty)]
         public void FailedScanEndsWithErrorCode(int oid, String xml, String error)
         {
             Assert.Equal(error, Scan(oid, xml).Error);
