@@ -45,8 +45,8 @@ namespace IXVEVO.SSF.Controllers.Aclm
                 }
 
                 _aclmControl = new AclmControl.AclmControl();
-                _aclmControl.OnDetectAsyncProgress += new AclmControl.AclmControl.DetectAsyncProgressEventHandler(AclmDetectionProgress);
-                _aclmControl.OnDetectAsyncComplete += new AclmControl.AclmControl.DetectAsyncCompletedEventHandler(AclmDetectionComplete);
+                _aclmControl.OnDetectAsyncProgress += AclmDetectionProgress;
+                _aclmControl.OnDetectAsyncComplete += AclmDetectionComplete;
 
                 this.ResetResults(DateTime.UtcNow, "Starting Scan...");
 
