@@ -30,7 +30,7 @@ namespace IXVEVO.SSF.Controllers.Aclm
         }
 
         /// <summary>
-        /// Beings a new scan. The cache is updated with the scan status.
+        /// Begins a new scan. The cache is updated with the scan status.
         /// </summary>
         public override void Run()
         {
@@ -55,7 +55,7 @@ namespace IXVEVO.SSF.Controllers.Aclm
         }
 
         /// <summary>
-        /// Scvan Progress event handler.
+        /// Scan progress event handler.
         /// </summary>
         /// <param name="percent"></param>
         public void AclmDetectionProgress(int percent)

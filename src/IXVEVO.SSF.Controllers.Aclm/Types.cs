@@ -44,7 +44,7 @@ namespace IXVEVO.SSF.Controllers.Aclm
 
         /// <summary>
         /// Optional. Defines if the controller should forcibly run
-        /// a scan, event if one is already in progress or if there 
+        /// a scan, even if one is already in progress or if there 
         /// is one already cached.
         /// </summary>
         /// <remarks>Default: false</remarks>
